@@ -1,0 +1,38 @@
+using Selnevio.Common.Api.Client;
+
+namespace Selnevio.SystemAuthorization.Entities
+{
+    /// <summary>
+    /// 客户端类型 拓展
+    /// </summary>
+    public static class ClientTypeEx
+    {
+        /// <summary>
+        /// 获取服务的名称
+        /// </summary>
+        /// <param name="serviceType"></param>
+        /// <returns></returns>
+        public static string ClientName(this ClientType serviceType)
+        {
+            // Only WinForm and App have fixed names; any other value yields a name built from the
+            // enum value's text.
+            switch (serviceType)
+            {
+                case ClientType.WinForm:
+                    return "WinForm客户端";
+                case ClientType.App:
+                    return "App客户端";
+                default:
+                    return "未知客户端" + serviceType.ToString();
+            }
+        }
+        /// <summary>
+        /// Returns the service types linked to this client type in the ClientService table; an
+        /// empty list when no link exists.
+        /// </summary>
+        public static System.Collections.Generic.List<ServiceType> GetAllServiceTypes(this ClientType clientType, IFreeSql freeSql)
+        {
+            return freeSql.Select<ClientService>().Where(o => o.ClientType == clientType).ToList(o => o.ServiceType);
+        }
+    }
+}
