@@ -4,9 +4,89 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace LogEx
 {
+    /// <summary>
+    /// One logger per name, writing through NLog. Each log method calls NLog directly, so the
+    /// callsite renderer finds its caller right after the single LogMgr frame.
+    /// </summary>
+    public class LogMgr
+    {
+        private static readonly Dictionary<string, LogMgr> loggers = new Dictionary<string, LogMgr>();
+        private readonly NLog.Logger logger;
+
+        static LogMgr()
+        {
+            XMLConfig.Init();
+            System.Diagnostics.Trace.Listeners.Add(new TraceListener());
+        }
+        private LogMgr(string name)
+        {
+            logger = NLog.LogManager.GetLogger(name);
+        }
+        /// <summary>
+        /// Without a name the logger is named after the calling class.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static LogMgr Get(string name = null)
+        {
+            if (name == null)
+                name = new System.Diagnostics.StackFrame(1).GetMethod()?.DeclaringType?.FullName ?? typeof(LogMgr).FullName;
+            lock (loggers)
+            {
+                if (!loggers.TryGetValue(name, out var logMgr))
+                    loggers.Add(name, logMgr = new LogMgr(name));
+                return logMgr;
+            }
+        }
+        /// <summary>
+        /// Sets a value that the event-property filter stamps onto every later log event naming it.
+        /// </summary>
+        public static void AddEventProperty(string key, object value)
+        {
+            NLogExFilter.AddEventProperty(key, value);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Trace(Exception exception, string message) { logger.Trace(exception, message); }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Trace(Exception exception) { logger.Trace(exception, exception?.Message); }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Trace(string message) { logger.Trace(message); }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Debug(Exception exception, string message) { logger.Debug(exception, message); }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Debug(Exception exception) { logger.Debug(exception, exception?.Message); }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Debug(string message) { logger.Debug(message); }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Info(Exception exception, string message) { logger.Info(exception, message); }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Info(Exception exception) { logger.Info(exception, exception?.Message); }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Info(string message) { logger.Info(message); }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Warn(Exception exception, string message) { logger.Warn(exception, message); }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Warn(Exception exception) { logger.Warn(exception, exception?.Message); }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Warn(string message) { logger.Warn(message); }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Error(Exception exception, string message) { logger.Error(exception, message); }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Error(Exception exception) { logger.Error(exception, exception?.Message); }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Error(string message) { logger.Error(message); }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Fatal(Exception exception, string message) { logger.Fatal(exception, message); }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Fatal(Exception exception) { logger.Fatal(exception, exception?.Message); }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Fatal(string message) { logger.Fatal(message); }
+    }
+
     internal static class XMLConfig
     {
         /// <summary>

@@ -5,6 +5,10 @@ namespace GenerateTool
           /// <summary>
           /// Each member's name is used as the configuration key.
           /// </summary>
-          Host
+          Host,
+          /// <summary>
+          /// Root address of the authorization service, read from appSettings.
+          /// </summary>
+          授权服务器
     }
 }

@@ -1,0 +1,15 @@
+/*
+ * Blank placeholder images: the original pictures are not part of this project.
+ */
+using System.Drawing;
+
+namespace Selnevio.Common.Resources
+{
+    public static class Pictures
+    {
+        /// <summary>
+        /// Background of the notify popup (blank).
+        /// </summary>
+        public static Bitmap welcome => new Bitmap(304, 139);
+    }
+}
