@@ -64,9 +64,11 @@ namespace Selnevio.SystemAuthorization.Client
         private static ClientInfo Get(ClientInofType clientInofType = ClientInofType.Normal)
         {
             ClientInfo rlt = null;
+            // LiteDB maps a captured enum to its name, so the id is compared as a plain int.
+            int id = (int)clientInofType;
             using (var _db = LiteDb)
             {
-                rlt = _db.GetCollection<ClientInfo>().FindOne(o => o.Id == (int)clientInofType);
+                rlt = _db.GetCollection<ClientInfo>().FindOne(o => o.Id == id);
                 _db.Dispose();
             }
             return rlt;
@@ -133,7 +135,7 @@ namespace Selnevio.SystemAuthorization.Client
                 var _auth = ServiceChannelEx.GetApi<IAuthorization>(ServiceType.授权);
                 using (_auth)
                 {
-                    var companyInfo = _auth.GetAppClientAuthInfo(deviceId, ClientType.Mobile);
+                    var companyInfo = _auth.GetAppClientAuthInfo(deviceId, ClientType.App);
                     if (!string.IsNullOrWhiteSpace(companyInfo?.AuthCode) && companyInfo?.CompanyServices?.Count > 0)
                     {
                         rlt = new ClientInfo
@@ -263,7 +265,7 @@ namespace Selnevio.SystemAuthorization.Client
             {
                 try
                 {
-                    var rlt = _auth.VerifyAuthTest(ClientType.Mobile);
+                    var rlt = _auth.VerifyAuthTest(ClientType.App);
                     authCode = rlt.Key;
                     rootUris = rlt.Value;
                 }
@@ -272,7 +274,7 @@ namespace Selnevio.SystemAuthorization.Client
                     authCode = TestAuthCode;
                     try
                     {
-                        rootUris = _auth.VerifyAuthCode(authCode, ClientType.Mobile);
+                        rootUris = _auth.VerifyAuthCode(authCode, ClientType.App);
 
                         // The first error is logged only when the fallback succeeds. A failing log
                         // call is ignored so it cannot replace the result.
@@ -336,7 +338,7 @@ namespace Selnevio.SystemAuthorization.Client
             {
                 try
                 {
-                    rlt = _auth.VerifyAuthCode(authCode, ClientType.Mobile);
+                    rlt = _auth.VerifyAuthCode(authCode, ClientType.App);
                 }
                 catch (EndpointNotFoundException err)
                 {
@@ -372,7 +374,7 @@ namespace Selnevio.SystemAuthorization.Client
             var _auth = ServiceChannelEx.GetApi<IAuthorization>(ServiceType.授权);
             using (_auth)
             {
-                _auth.SetAppClientAuthInfo(deviceId, rlt.AuthCode, loginAccount, ClientType.Mobile);
+                _auth.SetAppClientAuthInfo(deviceId, rlt.AuthCode, loginAccount, ClientType.App);
             }
         }
     }

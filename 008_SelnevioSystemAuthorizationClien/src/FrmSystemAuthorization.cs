@@ -99,7 +99,7 @@ namespace Selnevio.SystemAuthorization.Client
             {
                 try
                 {
-                    rlt = _auth.VerifyAuthCode(code, ClientType.Mobile);
+                    rlt = _auth.VerifyAuthCode(code, ClientType.App);
                 }
                 catch (EndpointNotFoundException)
                 {

@@ -1,0 +1,13 @@
+using System;
+using System.IO;
+
+namespace Selnevio.Common.Resources
+{
+    public static class EnvironmentPath
+    {
+        /// <summary>
+        /// The per-user data folder of the platform.
+        /// </summary>
+        public static string LocalDataPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Selnevio");
+    }
+}
