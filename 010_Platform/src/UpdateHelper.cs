@@ -21,8 +21,6 @@ namespace Platform
 
     using Notify;
 
-    using PlatformNotify;
-
     using Properties;
 
     using GenerateTool;
@@ -212,7 +210,7 @@ namespace Platform
                 var version = service.GetVersion();
                 version = version.ToLocalTime();
                 var newVersion = version.ToString("yyyy-MM-dd HH:mm:ss.fff");
-                var oldVersion = iniHelp.IniReadValue("updating", "version");
+                var oldVersion = iniHelp.IniReadValue("update", "version");
                 var zipfile = iniHelp.IniReadValue("updating", "zipfile");
                 var zipfilever = iniHelp.IniReadValue("updating", "zipfileVer");
                 if (zipfilever == newVersion && !string.IsNullOrWhiteSpace(zipfile) && File.Exists(zipfile))

@@ -9,5 +9,9 @@ namespace Selnevio.Common.Resources
         /// The per-user data folder of the platform.
         /// </summary>
         public static string LocalDataPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Selnevio");
+        /// <summary>
+        /// The ini file in which updates record versions and downloaded packages.
+        /// </summary>
+        public static string UpdateIniPath => Path.Combine(LocalDataPath, "update.ini");
     }
 }
