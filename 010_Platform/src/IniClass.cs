@@ -27,11 +27,15 @@ namespace Platform
             foreach (var line in File.ReadAllLines(path).Select(o => o.Trim()))
             {
                 if (line.StartsWith("[") && line.EndsWith("]")) current = line.Substring(1, line.Length - 2).Trim();
-                else if (string.Equals(current, section, StringComparison.OrdinalIgnoreCase) && line.Contains("=")
-                         && string.Equals(line.Substring(0, line.IndexOf('=')).Trim(), key, StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(current, section, StringComparison.OrdinalIgnoreCase) && isKey(line, key))
                     return line.Substring(line.IndexOf('=') + 1).Trim();
             }
             return "";
+        }
+
+        private static bool isKey(string line, string key)
+        {
+            return line.Contains("=") && string.Equals(line.Substring(0, line.IndexOf('=')).Trim(), key, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -48,8 +52,7 @@ namespace Platform
             }
             int end = lines.FindIndex(sectionAt + 1, o => o.Trim().StartsWith("["));
             if (end < 0) end = lines.Count;
-            int keyAt = lines.FindIndex(sectionAt + 1, end - sectionAt - 1,
-                o => o.Contains("=") && string.Equals(o.Substring(0, o.IndexOf('=')).Trim(), key, StringComparison.OrdinalIgnoreCase));
+            int keyAt = lines.FindIndex(sectionAt + 1, end - sectionAt - 1, o => isKey(o, key));
             if (keyAt >= 0) lines[keyAt] = key + "=" + value;
             else lines.Insert(end, key + "=" + value);
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
