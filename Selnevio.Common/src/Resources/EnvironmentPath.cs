@@ -6,9 +6,9 @@ namespace Selnevio.Common.Resources
     public static class EnvironmentPath
     {
         /// <summary>
-        /// The per-user data folder of the platform.
+        /// The per-user data folder of the platform, created when missing.
         /// </summary>
-        public static string LocalDataPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Selnevio");
+        public static string LocalDataPath => Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Selnevio")).FullName;
         /// <summary>
         /// The ini file in which updates record versions and downloaded packages.
         /// </summary>
