@@ -55,7 +55,6 @@ namespace Platform
             int keyAt = lines.FindIndex(sectionAt + 1, end - sectionAt - 1, o => isKey(o, key));
             if (keyAt >= 0) lines[keyAt] = key + "=" + value;
             else lines.Insert(end, key + "=" + value);
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             File.WriteAllLines(path, lines);
         }
     }
