@@ -494,9 +494,11 @@ namespace NLogEx
         {
             try
             {
-                // Skips the three innermost frames, then searches outward for the first frame
-                // whose method is declared by LogEx.LogMgr.
-                var sts = new System.Diagnostics.StackTrace(3);
+                // Takes the stack captured when the event was logged, so a target that renders
+                // later on another thread still sees it; without one, the live stack less its three
+                // innermost frames. Then searches outward for the first frame whose method is
+                // declared by LogEx.LogMgr.
+                var sts = logEvent.StackTrace ?? new System.Diagnostics.StackTrace(3);
                 var sfs = sts.GetFrames();
                 var sf = sfs?.FirstOrDefault(o => { try { return typeof(LogEx.LogMgr).Equals(o.GetMethod().DeclaringType); } catch { return false; } });
                 if (sf != null)

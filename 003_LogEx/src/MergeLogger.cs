@@ -34,12 +34,12 @@ namespace LogEx
         private class LogInfoComparer : IEqualityComparer<LogInfo>
         {
             /// <summary>
-            /// Two entries count as equal when their hash codes match, so equality rests entirely
-            /// on the combined text hashed below.
+            /// Two entries count as equal when their level, message and exception text match.
             /// </summary>
             public bool Equals(LogInfo x, LogInfo y)
             {
-                return GetHashCode(x) == GetHashCode(y);
+                return x?.Level == y?.Level && x?.Message == y?.Message
+                    && x?.Exception?.Message == y?.Exception?.Message && x?.Exception?.StackTrace == y?.Exception?.StackTrace;
             }
 
             public int GetHashCode(LogInfo obj)
@@ -93,29 +93,30 @@ namespace LogEx
         public void Log(LogMgr logger, LogLevel logLevel, Exception exception, string msg)
         {
             List<LogInfo> infoList;
-            // Gets or creates the list under the dictionary lock, then releases it, so adding the
-            // entry only holds that logger's list.
+            LogInfo info = new LogInfo { Level = logLevel, Message = msg, Exception = exception };
+            // Gets or creates the list, adds the entry and tests the worker all under the dictionary
+            // lock, which the worker also holds when it stops, so an entry is never left behind by
+            // a stopping worker and only one worker starts.
             lock (loggers)
             {
                 if (loggers.ContainsKey(logger))
                     infoList = loggers[logger];
                 else
                     loggers.Add(logger, infoList = new List<LogInfo>());
-            }
-            LogInfo info = new LogInfo { Level = logLevel, Message = msg, Exception = exception };
-            // The worker holds this same lock while grouping and clearing, so an add waits for a
-            // drain and is not lost by Clear.
-            lock (infoList)
-            {
-                infoList.Add(info);
-            }
-            ///上面已经把日志记录到loggers
-            if (thread == null)
-            {
-                // Starts the worker on first use and again after an earlier worker has stopped for
-                // idleness.
-                thread = new Thread(threadWork);
-                thread.Start();
+                // The worker holds this same lock while grouping and clearing, so an add waits for a
+                // drain and is not lost by Clear.
+                lock (infoList)
+                {
+                    infoList.Add(info);
+                }
+                ///上面已经把日志记录到loggers
+                if (thread == null)
+                {
+                    // Starts the worker on first use and again after an earlier worker has stopped for
+                    // idleness.
+                    thread = new Thread(threadWork);
+                    thread.Start();
+                }
             }
         }
         /// <summary>
@@ -138,17 +139,18 @@ namespace LogEx
                     bool haveLog = false;
                     foreach (var lm in lms)
                     {
-                        var list = loggers[lm];
+                        List<LogInfo> list;
+                        lock (loggers) list = loggers[lm];
                         if (list.Count > 0)
                         {//进来
                             haveLog = true;
                             List<LogInfo> list2 = new List<LogInfo>();
                             lock (list)
                             {
-                                // Keeps the first entry of each hash group and appends the group
-                                // size. Example: three identical Warn entries become one Warn
+                                // Keeps the first entry of each group of equal entries and appends
+                                // the group size. Example: three identical Warn entries become one Warn
                                 // entry whose text ends in "  [3]", and a lone entry gets "  [1]".
-                                foreach (var g in list.GroupBy(o => logInfoComparer.GetHashCode(o)))
+                                foreach (var g in list.GroupBy(o => o, logInfoComparer))
                                 {
                                     var item = g.First();
                                     item.Message = item.Message + "  [" + g.Count() + "]";
@@ -174,11 +176,19 @@ namespace LogEx
                     // A failed round is logged here and leaves n unchanged.
                     logger.Warn(ex);
                 }
+                // With the default delay the worker stops after ten idle minutes, unless an entry
+                // came in since the last round; clearing drops the empty lists, and the null thread
+                // lets Log start a fresh worker.
+                if (n >= 10)
+                    lock (loggers)
+                        if (loggers.Values.Any(o => o.Count > 0))
+                            n = 0;
+                        else
+                        {
+                            loggers.Clear(); //gc
+                            thread = null;
+                        }
             } while (n < 10);
-            // With the default delay the worker stops after ten idle minutes; clearing drops the
-            // empty lists, and the null thread lets Log start a fresh worker.
-            lock (loggers) loggers.Clear(); //gc
-            thread = null;
         }
         /// <summary>
         /// 记录到日志

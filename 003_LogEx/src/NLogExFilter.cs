@@ -39,8 +39,9 @@ namespace LogEx
             // text itself, not a digest.
             string[] keys = eventProps.Distinct().OrderBy(o => o).ToArray();
             string hashMD5 = string.Join(",", keys);
-            if (Inst.ContainsKey(hashMD5))
-                return Inst[hashMD5];
+            lock (Inst)
+                if (Inst.ContainsKey(hashMD5))
+                    return Inst[hashMD5];
             // Registers each name with a null value only if it is absent, so values already set by
             // AddEventProperty are kept.
             lock (AllKeys)
@@ -93,14 +94,15 @@ namespace LogEx
         protected override FilterResult Check(LogEventInfo logEvent)
         {
             // Copies only the names this filter lists; a name registered without a value yields a
-            // null property.
-            foreach (string k in this.keys)
-            {
-                if (AllKeys.ContainsKey(k))
+            // null property. Read under the lock that AddEventProperty and GetInst write under.
+            lock (AllKeys)
+                foreach (string k in this.keys)
                 {
-                    logEvent.Properties[k] = AllKeys[k];
+                    if (AllKeys.ContainsKey(k))
+                    {
+                        logEvent.Properties[k] = AllKeys[k];
+                    }
                 }
-            }
             // Always lets the event through; the filter acts only through its effect on
             // properties.
             return FilterResult.Log;
