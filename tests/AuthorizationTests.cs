@@ -1,10 +1,12 @@
 using AuthorizationServer;
 using FreeSql;
 using Selnevio.Common.Api.Client;
+using Selnevio.Common.Resources;
 using Selnevio.SystemAuthorization.Api;
 using Selnevio.SystemAuthorization.Client;
 using Selnevio.SystemAuthorization.Entities;
 using Selnevio.SystemAuthorization.Entities.Migrate;
+using System.IO;
 using System.ServiceModel;
 using Xunit;
 
@@ -12,18 +14,24 @@ namespace Tests
 {
     public class AuthorizationTests
     {
+        private const string root = "http://localhost:9003";
+
+        private static ServiceHost openServer(IFreeSql db)
+        {
+            MigrateSystemAuthorization.Migrate(db);
+            var host = new ServiceHost(new AuthorizationService(db, root));
+            host.AddServiceEndpoint(typeof(IAuthorization), new BasicHttpBinding(), ServiceChannelEx.GetAddress<IAuthorization>(root));
+            host.Open();
+            ServiceChannelEx.SetRootUri(ServiceType.授权, root);
+            return host;
+        }
+
         [Fact]
         public void ClientTakesTrialCodeRecordsDeviceAndFindsItAgain()
         {
             IFreeSql db = new InMemoryFreeSql();
-            MigrateSystemAuthorization.Migrate(db);
-            const string root = "http://localhost:9003";
-            using (var host = new ServiceHost(new AuthorizationService(db, root)))
+            using (openServer(db))
             {
-                host.AddServiceEndpoint(typeof(IAuthorization), new BasicHttpBinding(), ServiceChannelEx.GetAddress<IAuthorization>(root));
-                host.Open();
-                ServiceChannelEx.SetRootUri(ServiceType.授权, root);
-
                 Assert.True(ClientInfoMgr.ChangeAuthToTest());
                 Assert.Equal("Test", ClientInfoMgr.AuthCode);
                 Assert.Equal(root, ServiceChannelEx.GetRootUri(ServiceType.SaleService));
@@ -35,6 +43,19 @@ namespace Tests
                 Assert.True(ClientInfoMgr.InitClient());
                 Assert.Equal("Test", ClientInfoMgr.AuthCode);
             }
+        }
+
+        [Fact]
+        public void StartWithoutAddressesFailsAndTrialCodeOutlivesOfflineStart()
+        {
+            File.Delete(Path.Combine(EnvironmentPath.LocalDataPath, "ClientInfo"));
+            using (openServer(new InMemoryFreeSql()))
+            {
+                Assert.False(ClientInfoMgr.InitClient());
+                Assert.True(ClientInfoMgr.ChangeAuthToTest());
+            }
+            Assert.True(ClientInfoMgr.InitClient());
+            Assert.Equal("Test", ClientInfoMgr.AuthCode);
         }
 
         [Fact]

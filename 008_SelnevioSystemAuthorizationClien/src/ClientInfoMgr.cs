@@ -174,7 +174,7 @@ namespace Selnevio.SystemAuthorization.Client
             }
 
             if (string.IsNullOrWhiteSpace(rlt.AuthCode) || rlt.RootUris == null || rlt.RootUris.Count == 0)
-                return true;
+                return false;
             else
             {
                 UpdateOrAdd(rlt);
@@ -205,7 +205,7 @@ namespace Selnevio.SystemAuthorization.Client
             if (clientInfo == null)
                 clientInfo = Get(ClientInofType.Normal);
             if (clientInfo == null)
-                clientInfo = new ClientInfo();
+                clientInfo = new ClientInfo { BasicsUriRoot = GenerateTool.ConstConfigMgr.GetConst(GenerateTool.ConstName.授权服务器) };
             if (string.IsNullOrWhiteSpace(clientInfo.AuthCode))
                 clientInfo.AuthCode = PublicAuthCode;
             DialogResult dialogResult = DialogResult.None;
@@ -296,6 +296,8 @@ namespace Selnevio.SystemAuthorization.Client
             {
                 var rlt = new ClientInfo
                 {
+                    // Recorded like InitClient's records, so an offline start keeps this one.
+                    BasicsUriRoot = GenerateTool.ConstConfigMgr.GetConst(GenerateTool.ConstName.授权服务器),
                     AuthCode = authCode,
                     RootUris = rootUris
                 };

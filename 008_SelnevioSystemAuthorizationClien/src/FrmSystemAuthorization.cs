@@ -67,8 +67,8 @@ namespace Selnevio.SystemAuthorization.Client
             if (enable)
             {
                 btnVerify.Cursor = System.Windows.Forms.Cursors.Default;
-                btnVerify.ForeColor = this.ForeColor;
-                btnVerify.BackColor = this.BackColor;
+                btnVerify.ForeColor = this.EnabledForeColor;
+                btnVerify.BackColor = this.EnabledBackColor;
             }
             else
             {
