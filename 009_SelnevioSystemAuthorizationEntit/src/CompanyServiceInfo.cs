@@ -7,7 +7,7 @@ namespace Selnevio.SystemAuthorization.Entities
     /// <summary>
     /// 公司服务申请情况
     /// </summary>
-    [Index("un_CompanyServiceInfo_CompanyId", "Name", false)]
+    [Index("un_CompanyServiceInfo_CompanyId", "CompanyId", false)]
     public class CompanyServiceInfo
     {
         /// <summary>

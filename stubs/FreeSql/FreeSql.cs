@@ -1,8 +1,9 @@
 /*
  * Stand-in for the FreeSql ORM, which no registry here serves: an in-memory store with only the
  * members the 009 entities, their migrations and the stub servers call. Rows are kept as copies per
- * entity type; primary keys and unique [Index] attributes are enforced on insert, [Column(IsIdentity)]
- * int keys are numbered from 1, and Transaction puts every table back when its action throws.
+ * entity type; primary keys and unique [Index] attributes are enforced on insert (every [Index] must
+ * name existing columns), [Column(IsIdentity)] int keys are numbered from 1, and Transaction puts
+ * every table back when its action throws.
  */
 using FreeSql;
 using FreeSql.DataAnnotations;
@@ -98,8 +99,13 @@ namespace FreeSql
             var keys = new List<PropertyInfo[]>();
             var primary = props.Where(p => p.GetCustomAttribute<ColumnAttribute>()?.IsPrimary == true).ToArray();
             if (primary.Length > 0) keys.Add(primary);
-            foreach (var index in type.GetCustomAttributes<IndexAttribute>().Where(o => o.IsUnique))
-                keys.Add(index.Fields.Split(',').Select(f => type.GetProperty(f.Trim().Split(' ')[0])).ToArray());
+            foreach (var index in type.GetCustomAttributes<IndexAttribute>())
+            {
+                // Like a table sync, an index on a column the entity lacks is refused.
+                var fields = index.Fields.Split(',').Select(f => type.GetProperty(f.Trim().Split(' ')[0])
+                    ?? throw new InvalidOperationException($"Index {index.Name} names no column {f} of {type.Name}")).ToArray();
+                if (index.IsUnique) keys.Add(fields);
+            }
             return keys;
         }
 
