@@ -1,9 +1,12 @@
 using IUpdate;
 using Platform;
+using Platform.Notify;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Tests
@@ -36,6 +39,18 @@ namespace Tests
             ZipClass.UnZip7(zip, unpacked, (name, count, size, total) => reported.Add(name + count + size + total));
             Assert.Equal(new[] { "added.txt133" }, reported);
             Assert.Equal("new", File.ReadAllText(Path.Combine(unpacked, "added.txt")));
+        }
+
+        [Fact]
+        public void ProgressBarKeepsProgressWhenOnlyTheMessageChanges()
+        {
+            new Thread(() => FrmBarMessage.ShowProcessBar("download", 40, 100)).Start();
+            ProgressBar bar = null;
+            for (int i = 0; i < 100 && !(bar?.IsHandleCreated ?? false); i++, Thread.Sleep(100))
+                bar = Application.OpenForms.OfType<FrmBarMessage>().FirstOrDefault()?.Controls.OfType<ProgressBar>().Single();
+            FrmBarMessage.ShowProcessBar("unzip");
+            Assert.Equal(40, bar.Value);
+            FrmBarMessage.CloseProcessBar();
         }
 
         [Fact]

@@ -218,11 +218,11 @@ namespace Platform
                     FrmBarMessage.CloseProcessBar();
                     if (DirectUpdate)
                     {
-                        updateFromZip(new[] { zipfile }, oldVersion);
+                        updateFromZip(new[] { zipfile }, newVersion);
                     }
                     else
                     {
-                        showNotify(new[] { zipfile }, oldVersion);
+                        showNotify(new[] { zipfile }, newVersion);
                     }
                 }
                 else if (isStart || oldVersion != newVersion)
@@ -533,7 +533,7 @@ namespace Platform
             disposing = true;
             notify?.Dispose();
             notify = null;
-            
+            logWriter?.Close();
         }
 
         #endregion
@@ -544,8 +544,13 @@ namespace Platform
             FrmBarMessage.ShowProcessBar(msg, value, maximum);
         }
 
+        private IEnumerable<string> notifyFiles;
+        private string notifyVersion;
         private void showNotify(IEnumerable<string> files, string version)
         {
+            // The popup's button installs the package offered last.
+            notifyFiles = files;
+            notifyVersion = version;
             if (notify == null)
             {
                 notify = new Selnevio.Controls.PlatformNotify.Notify(Pictures.Icon) { Title = "更新提示", Message = "新程序已下载就绪，是否立即更新？", ToolTipIcon = ToolTipIcon.Info };
@@ -560,7 +565,7 @@ namespace Platform
                                                           notify?.Dispose();
                                                           notify = null;
                                                           Action<IEnumerable<string>, string> act = updateFromZip;
-                                                          act.BeginInvoke(files, version, null, null);
+                                                          act.BeginInvoke(notifyFiles, notifyVersion, null, null);
                                                       }
                                                   };
             }
@@ -572,7 +577,7 @@ namespace Platform
         {
             try
             {
-                if (logWriter == null) logWriter = new StreamWriter("UpdateingErr.log", false);
+                if (logWriter == null) logWriter = new StreamWriter("UpdateingErr.log", false) { AutoFlush = true };
                 if (inner)
                 {
                     logWriter.WriteLine("InnerException >>> " + exc.Message);

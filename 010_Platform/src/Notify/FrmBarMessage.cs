@@ -73,10 +73,11 @@ namespace Platform.Notify
         /// </summary>
         public static void ShowProcessBar(string msg, int value = -1, int maximum = -1, string closeId = null)
         {
-            if (value < 0) value = 0;
-            if (value > maximum) maximum = value;
             if (obj == null)
             {
+                // A new bar needs real numbers; an open one keeps whichever of them are left at -1.
+                if (value < 0) value = 0;
+                if (value > maximum) maximum = value;
                 Form parentForm = null;
                 Func<bool> iniFrmFunc = () =>
                                         {
@@ -103,7 +104,7 @@ namespace Platform.Notify
                                        {
                                            try
                                            {
-                                               obj.ShowDialog(parentForm);
+                                               using (var frm = obj) frm.ShowDialog(parentForm);
                                            }
                                            catch{}
                                        };
