@@ -19,15 +19,15 @@ namespace Selnevio.Controls.PlatformNotify
             private static NotifyIcon notifyIcon;
             public static Notify CurrentNotify { get; private set; }
             private static Task timerTask;
+            private static readonly Icon blankIcon = Icon.FromHandle(new Bitmap(3, 3).GetHicon());
 
             /// <summary>
             /// Loops until notifyIcon becomes null: a blank 3x3 icon for 300 ms, then the default
-            /// icon for 600 ms. Waiting on its own running task only times out, so it acts as a
-            /// delay.
+            /// icon for 600 ms.
             /// </summary>
             private static void iconFlash() {
                 notifyIcon.Icon = FrmNotify.DefaultIcon;
-                var icon = Icon.FromHandle(new Bitmap(3, 3).GetHicon());
+                var icon = blankIcon;
                 bool change = true;
                 while (notifyIcon != null) {
                     if (notifyIcon.Visible) {
@@ -37,7 +37,7 @@ namespace Selnevio.Controls.PlatformNotify
                             notifyIcon.Icon = icon;
                         }
                     }
-                    timerTask.Wait(change ? 300 : 600);
+                    System.Threading.Thread.Sleep(change ? 300 : 600);
                     change = !change;
                 }
             }
@@ -109,13 +109,13 @@ namespace Selnevio.Controls.PlatformNotify
 
                 var workArea = screen.WorkingArea;
 
-                // Keeps the popup inside the work area. Example: width 1920, form 304, click at X
-                // 1800 gives X = 1920 - 304 - 3 = 1613.
-                if (workArea.Width < pos.X + form.Width) {
-                    pos.X = workArea.Width - form.Width - 3;
+                // Keeps the popup inside the work area. Example: right edge 1920, form 304, click at
+                // X 1800 gives X = 1920 - 304 - 3 = 1613.
+                if (workArea.Right < pos.X + form.Width) {
+                    pos.X = workArea.Right - form.Width - 3;
                 }
-                if (workArea.Height < pos.Y + form.Height) {
-                    pos.Y = workArea.Height - form.Height;
+                if (workArea.Bottom < pos.Y + form.Height) {
+                    pos.Y = workArea.Bottom - form.Height;
                 }
 
                 form.Show(pos, CurrentNotify);

@@ -48,24 +48,28 @@ namespace Selnevio.Controls.PlatformNotify.form
         private string Button3Text { get => button3.Text; set { button3.Visible = value != null; button3.Text = value; } }
 
         /// <summary>
-        /// Blocks the caller in 100 ms polls until the UI thread has built the form. All later UI
-        /// access must marshal to that thread.
+        /// Blocks the caller in 100 ms polls until the UI thread has built and first shown the form,
+        /// so its handle and loop exist. All later UI access must marshal to that thread.
         /// </summary>
         public static FrmNotify Form {
             get {
-                if (form != null) return form; else {
-                    Task.Factory.StartNew(() => {
-                        form = new FrmNotify() { Visible = false };
-                        form.Icon = DefaultIcon;
-                        Application.Run(form);
-                    });
+                lock (formLock) {
+                    if (form != null) return form; else {
+                        Task.Factory.StartNew(() => {
+                            var created = new FrmNotify() { Visible = false };
+                            created.Icon = DefaultIcon;
+                            created.Shown += (s, e) => form = created;
+                            Application.Run(created);
+                        });
 
-                    while (form == null) System.Threading.Thread.Sleep(100);
+                        while (form == null) System.Threading.Thread.Sleep(100);
 
-                    return form;
+                        return form;
+                    }
                 }
             }
         }
+        static readonly object formLock = new object();
 
         public static Icon DefaultIcon { get; set; }
 
