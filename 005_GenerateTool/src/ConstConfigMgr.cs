@@ -37,19 +37,23 @@ namespace GenerateTool
                 var asm = LoadAssembly(AssembleFile);
                 var type = asm.GetType(NameSpace + "." + ClassName);
                 var fields = type.GetFields(BindingFlags.Static | BindingFlags.Public);
+                // Filled aside and published whole, so readers without the lock never see a
+                // partial set.
+                Dictionary<string, string> pairs = null;
                 foreach (var field in fields)
                 {
                     // Only const fields count; static readonly fields are skipped, and the cast
                     // below assumes every const is a string.
                     if (field.IsLiteral)
                     {
-                        if (keyValuePairs == null)
+                        if (pairs == null)
                         {
-                            keyValuePairs = new Dictionary<string, string>();
+                            pairs = new Dictionary<string, string>();
                         }
-                        keyValuePairs.Add(field.Name, (string)field.GetValue(null));
+                        pairs.Add(field.Name, (string)field.GetValue(null));
                     }
                 }
+                keyValuePairs = pairs;
             }
         }
 
@@ -124,7 +128,10 @@ namespace GenerateTool
                 {
                     assembly = Assembly.Load(buffer);
                 }
-                catch { }
+                catch (Exception e)
+                {
+                    ex = ex ?? e;
+                }
                 // Only reached when loading from file was attempted first; this last attempt looks
                 // the method up at run time and skips it if absent.
                 if (assembly == null && !LoadDllInMemorry)
