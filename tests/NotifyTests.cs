@@ -8,6 +8,8 @@ using Xunit;
 
 namespace Tests
 {
+    // Forms are made on several threads, which libgdiplus does not take at the same time.
+    [Collection("Forms")]
     public class NotifyTests
     {
         [Fact]

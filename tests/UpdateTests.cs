@@ -11,6 +11,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("Forms")]
     public class UpdateTests
     {
         [Fact]
