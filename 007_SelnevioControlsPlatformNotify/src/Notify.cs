@@ -19,6 +19,7 @@ namespace Selnevio.Controls.PlatformNotify
             private static NotifyIcon notifyIcon;
             public static Notify CurrentNotify { get; private set; }
             private static Task timerTask;
+            private static readonly object trayLock = new object();
             private static readonly Icon blankIcon = Icon.FromHandle(new Bitmap(3, 3).GetHicon());
 
             /// <summary>
@@ -26,11 +27,11 @@ namespace Selnevio.Controls.PlatformNotify
             /// icon for 600 ms.
             /// </summary>
             private static void iconFlash() {
-                notifyIcon.Icon = FrmNotify.DefaultIcon;
+                lock (trayLock) if (notifyIcon != null) notifyIcon.Icon = FrmNotify.DefaultIcon;
                 var icon = blankIcon;
                 bool change = true;
                 while (notifyIcon != null) {
-                    if (notifyIcon.Visible) {
+                    lock (trayLock) if (notifyIcon?.Visible == true) {
                         if (change == false) {
                             notifyIcon.Icon = FrmNotify.DefaultIcon;
                         } else {
@@ -51,8 +52,10 @@ namespace Selnevio.Controls.PlatformNotify
                     allNotifys.Remove(notify);
                 }
                 if (allNotifys.Count == 0) {
-                    notifyIcon?.Dispose();
-                    notifyIcon = null;
+                    lock (trayLock) {
+                        notifyIcon?.Dispose();
+                        notifyIcon = null;
+                    }
                     while (!(timerTask?.IsCompleted ?? true)) System.Threading.Thread.Sleep(100);
                     timerTask?.Dispose();
                     timerTask = null;
