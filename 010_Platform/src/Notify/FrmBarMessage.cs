@@ -73,7 +73,8 @@ namespace Platform.Notify
         /// </summary>
         public static void ShowProcessBar(string msg, int value = -1, int maximum = -1, string closeId = null)
         {
-            if (obj == null)
+            var bar = obj;
+            if (bar == null)
             {
                 // A new bar needs real numbers; an open one keeps whichever of them are left at -1.
                 if (value < 0) value = 0;
@@ -124,14 +125,14 @@ namespace Platform.Notify
             }
             else
             {
-                if (obj.InvokeRequired)
+                if (bar.InvokeRequired)
                 {
-                    obj.Show(msg, value, maximum);
+                    bar.Show(msg, value, maximum);
                 }
                 else
                 {
-                    Action<string, int, int> act = obj.Show;
-                    obj.BeginInvoke(act, msg, value, maximum);
+                    Action<string, int, int> act = bar.Show;
+                    bar.BeginInvoke(act, msg, value, maximum);
                 }
             }
         }
