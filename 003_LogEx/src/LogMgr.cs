@@ -115,7 +115,7 @@ namespace LogEx
             {
                 // Takes over NLog's built-in callsite name, so existing ${callsite} layouts render
                 // through the subclass below.
-                NLog.LayoutRenderers.LayoutRenderer.Register<NLogEx.CallSiteExLayoutRenderer>("callsite");
+                NLog.LayoutRenderers.LayoutRenderer.Register<NLogEx.CallSiteExLayoutRenderer>(NLogEx.CallSiteExLayoutRenderer.Name);
             }
             catch (Exception e)
             {
@@ -144,7 +144,7 @@ namespace LogEx
                 {
                     // Decoding runs first so that a decoded CommandText containing
                     // event-properties references is seen by the filter scan.
-                    encodeXml(xmlConfig);
+                    decodeXml(xmlConfig);
                     loggingRulesEx(xmlConfig);
                 }
                 // Marked done even when the configuration is not XML-based, so the handler below
@@ -171,7 +171,6 @@ namespace LogEx
             // assembly.
             if (!File.Exists(fname))
             {
-                string path = Directory.GetCurrentDirectory();
                 var thp = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 fname = Path.Combine(thp, fname);
                 if (!File.Exists(fname)) return null;
@@ -219,7 +218,7 @@ namespace LogEx
             {
                 sval = "http://" + sval;
             }
-            // The trailing slash lets encodeXml join SerHost with the rest of a BASEURI/ address
+            // The trailing slash lets decodeXml join SerHost with the rest of a BASEURI/ address
             // without a missing separator.
             if (!sval.EndsWith("/")) sval = sval + "/";
 
@@ -299,10 +298,10 @@ namespace LogEx
 
         /// <summary>
         /// Walks public instance properties by reflection, collecting Layout values directly and
-        /// descending into NLog-namespace objects and collections; descent stops once leve reaches
+        /// descending into NLog-namespace objects and collections; descent stops once level reaches
         /// 5. Returns null for a null, non-class or string object.
         /// </summary>
-        private static List<NLog.Layouts.Layout> getLayouts(object obj, int leve = 0)
+        private static List<NLog.Layouts.Layout> getLayouts(object obj, int level = 0)
         {
             Type type = obj?.GetType();
             if (type == null || !type.IsClass || type.Equals(typeof(string))) return null;
@@ -315,7 +314,7 @@ namespace LogEx
                     if (layout != null)
                         layouts.Add(layout);
                 }
-                else if (leve < 5 && (proInfo.PropertyType.IsClass || proInfo.PropertyType.IsInterface) && !proInfo.PropertyType.Equals(typeof(string)))
+                else if (level < 5 && (proInfo.PropertyType.IsClass || proInfo.PropertyType.IsInterface) && !proInfo.PropertyType.Equals(typeof(string)))
                 {
                     var ob = getValue(obj, proInfo, null);
                     if (ob != null)
@@ -332,7 +331,7 @@ namespace LogEx
                                 if (layout != null) layouts.Add(layout);
                                 else if (o.GetType().FullName.StartsWith("NLog"))
                                 {
-                                    var lts = getLayouts(o, leve + 1);
+                                    var lts = getLayouts(o, level + 1);
                                     if (lts?.Count > 0) layouts.AddRange(lts);
                                 }
                             }
@@ -341,7 +340,7 @@ namespace LogEx
                         {
                             // A single nested object is followed only when the property's declared
                             // type is in the NLog namespace.
-                            var lts = getLayouts(ob, leve + 1);
+                            var lts = getLayouts(ob, level + 1);
                             if (lts?.Count > 0) layouts.AddRange(lts);
                         }
                     }
@@ -367,7 +366,7 @@ namespace LogEx
         /// or while building a web service Uri, is logged and the loop goes on; any other failure
         /// ends the loop for the remaining targets.
         /// </summary>
-        private static void encodeXml(NLog.Config.XmlLoggingConfiguration config)
+        private static void decodeXml(NLog.Config.XmlLoggingConfiguration config)
         {
             if (config == null || config.AllTargets == null) return;
             try
@@ -437,7 +436,6 @@ namespace LogEx
 
             if (configs?.Count > 0)
             {
-                bool autoreload = config.AutoReload;
                 foreach (var kv in configs)
                 {
                     if (!kv.Value) continue;
@@ -463,7 +461,7 @@ namespace LogEx
             var xmlConfig = NLog.LogManager.Configuration as NLog.Config.XmlLoggingConfiguration;
             try
             {
-                encodeXml(xmlConfig);
+                decodeXml(xmlConfig);
                 loggingRulesEx(xmlConfig);
             }
             catch (Exception ex)

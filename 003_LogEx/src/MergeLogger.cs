@@ -55,10 +55,9 @@ namespace LogEx
         }
 
         /// <summary>
-        /// Holds milliseconds for Thread.Sleep despite the name, because the constructor stores
-        /// seconds times 1000.
+        /// Milliseconds for Thread.Sleep; the constructor stores seconds times 1000.
         /// </summary>
-        private int delayMinSec;          ///多久写一次log
+        private int delayMillisec;          ///多久写一次log
         /// <summary>
         /// Receives the worker's own failures and is kept apart from the merged loggers.
         /// </summary>
@@ -80,7 +79,7 @@ namespace LogEx
         public MergeLogger(int delaySec = 60)
         {
             // Example: the default 60 becomes 60000, one minute between rounds.
-            delayMinSec = delaySec * 1000;
+            delayMillisec = delaySec * 1000;
             logger = LogMgr.Get("LogEx.LogOutEx");
         }
         /// <summary>
@@ -129,7 +128,7 @@ namespace LogEx
             int n = 0;
             do
             {
-                Thread.Sleep(delayMinSec);
+                Thread.Sleep(delayMillisec);
                 try
                 {
                     LogMgr[] lms;

@@ -38,10 +38,10 @@ namespace LogEx
             // Example: b, a, b gives keys a and b and the lookup key "a,b", which is the joined
             // text itself, not a digest.
             string[] keys = eventProps.Distinct().OrderBy(o => o).ToArray();
-            string hashMD5 = string.Join(",", keys);
+            string joinedKeys = string.Join(",", keys);
             lock (Inst)
-                if (Inst.ContainsKey(hashMD5))
-                    return Inst[hashMD5];
+                if (Inst.ContainsKey(joinedKeys))
+                    return Inst[joinedKeys];
             // Registers each name with a null value only if it is absent, so values already set by
             // AddEventProperty are kept.
             lock (AllKeys)
@@ -56,11 +56,11 @@ namespace LogEx
             {
                 // Checked again under the lock, since another caller may have added the same set
                 // after the first check.
-                if (Inst.ContainsKey(hashMD5))
-                    return Inst[hashMD5];
-                var k = new NLogExFilter(keys);
-                Inst.Add(hashMD5, k);
-                return k;
+                if (Inst.ContainsKey(joinedKeys))
+                    return Inst[joinedKeys];
+                var filter = new NLogExFilter(keys);
+                Inst.Add(joinedKeys, filter);
+                return filter;
             }
         }
         /// <summary>
