@@ -62,7 +62,7 @@ namespace GenerateTool
             if (keyValuePairs == null) LoadClassDatas();
 
             // A null cache yields an empty list instead of throwing.
-            List<string> keys = new List<string>((IEnumerable<string>)keyValuePairs?.Keys ?? Enumerable.Empty<string>());
+            List<string> keys = new List<string>(keyValuePairs?.Keys ?? Enumerable.Empty<string>());
             if (hasAppSettings)
             {
                 foreach (var item in System.Configuration.ConfigurationManager.AppSettings.AllKeys)
