@@ -21,7 +21,7 @@ namespace Selnevio.Controls.Ex
         /// </summary>
         public static IWin32Window TryGetOneWindow()
         {
-            IWin32Window TopMostwind = null;
+            IWin32Window TopMostWind = null;
             IWin32Window CommonWind = null;
             IWin32Window MainWind = null;
             IWin32Window DefaultWind = null;
@@ -46,8 +46,8 @@ namespace Selnevio.Controls.Ex
                 if (wind.Visible && wind.WindowState != FormWindowState.Minimized)
                 {
                     //最上层的窗口
-                    if (wind.TopMost && TopMostwind == null)
-                        TopMostwind = wind;
+                    if (wind.TopMost && TopMostWind == null)
+                        TopMostWind = wind;
                     //非MDI页面
                     else if (!wind.IsMdiChild && CommonWind == null)
                         CommonWind = wind;
@@ -70,7 +70,7 @@ namespace Selnevio.Controls.Ex
             }
             // Priority order of the slots; the result is null when no form is open, and the
             // callers then proceed with no owner.
-            return TopMostwind ??
+            return TopMostWind ??
                 CommonWind ??
                 MainWind ??
                 DefaultWind ??
