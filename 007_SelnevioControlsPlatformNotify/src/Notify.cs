@@ -28,14 +28,13 @@ namespace Selnevio.Controls.PlatformNotify
             /// </summary>
             private static void iconFlash() {
                 lock (trayLock) if (notifyIcon != null) notifyIcon.Icon = FrmNotify.DefaultIcon;
-                var icon = blankIcon;
                 bool change = true;
                 while (notifyIcon != null) {
                     lock (trayLock) if (notifyIcon?.Visible == true) {
                         if (change == false) {
                             notifyIcon.Icon = FrmNotify.DefaultIcon;
                         } else {
-                            notifyIcon.Icon = icon;
+                            notifyIcon.Icon = blankIcon;
                         }
                     }
                     System.Threading.Thread.Sleep(change ? 300 : 600);
@@ -104,7 +103,6 @@ namespace Selnevio.Controls.PlatformNotify
             private static void NotifyIcon_BalloonTipClicked(object sender, EventArgs e) {
                 if (CurrentNotify.disposing) return;
                 CurrentNotify.NotifyClicked?.Invoke(CurrentNotify, e);
-                if (CurrentNotify.DefaultForm == null) return;
                 if (CurrentNotify.DefaultForm == null || CurrentNotify.form == null) return;
                 var form = CurrentNotify.form;
                 var screen = Screen.FromControl(form);

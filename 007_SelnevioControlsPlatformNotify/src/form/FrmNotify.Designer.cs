@@ -107,7 +107,7 @@ namespace Selnevio.Controls.PlatformNotify.form
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "系统升级请稍候.....";
             this.TopMost = true;
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.FrmUpdate_FormClosing);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.FrmNotify_FormClosing);
             this.ResumeLayout(false);
             this.PerformLayout();
 

@@ -78,7 +78,7 @@ namespace Selnevio.Controls.PlatformNotify.form
         /// corner on seven calls in a row. A near call resets the count.
         /// </summary>
         internal static void AutoHide() {
-            Action show = () => {
+            Action hide = () => {
                 if (form.Visible && Math.Abs(Control.MousePosition.X - form.Location.X) > 200 && Math.Abs(Control.MousePosition.Y - form.Location.Y) > 100) {
                     if (farCount++ > 5) {
                         form.Hide();    
@@ -89,9 +89,9 @@ namespace Selnevio.Controls.PlatformNotify.form
                 }
             };
             if (form.InvokeRequired) {
-                form.BeginInvoke(show);
+                form.BeginInvoke(hide);
             } else {
-                show();
+                hide();
             }
         }
         static int farCount = 0;
@@ -112,7 +112,7 @@ namespace Selnevio.Controls.PlatformNotify.form
         public void Show(Point point, Notify notify) {
             // -1 marks the popup as open with no choice yet.
             notify.DefaultForm.ButtonClicked = -1;
-            Action action = action = () => {
+            Action action = () => {
                 label1.Text = notify?.Title;
                 label2.Text = notify?.Message;
                 Button1Text = notify?.DefaultForm?.Button1Text;
@@ -135,7 +135,7 @@ namespace Selnevio.Controls.PlatformNotify.form
             this.notify = notify;
         }
         Notify notify;
-        private void FrmUpdate_FormClosing(object sender, FormClosingEventArgs e)
+        private void FrmNotify_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Closing is always cancelled, so the shared form and its loop survive and the popup
             // only hides.
