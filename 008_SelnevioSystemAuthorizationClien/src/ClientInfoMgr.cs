@@ -15,7 +15,7 @@ using System.Windows.Forms;
 namespace Selnevio.SystemAuthorization.Client
 {
     /// <summary>
-    /// Keeps the client's authorization state: one local record per ClientInofType in an encrypted
+    /// Keeps the client's authorization state: one local record per ClientInfoType in an encrypted
     /// LiteDB file, plus the service root addresses applied from it.
     /// </summary>
     public class ClientInfoMgr
@@ -44,15 +44,14 @@ namespace Selnevio.SystemAuthorization.Client
                     Filename = System.IO.Path.Combine(dir, "ClientInfo"),
                     Password = "<LITEDB_PASSWORD>"
                 };
-                var db = new LiteDatabase(strCon);
-                return db;
+                return new LiteDatabase(strCon);
             }
         }
         public static string AuthCode { get; private set; }
         /// <summary>
         /// The values double as record ids, so at most one Normal and one Test record can exist.
         /// </summary>
-        private enum ClientInofType
+        private enum ClientInfoType
         {
             Normal = 1,
             Test = 100,
@@ -61,11 +60,11 @@ namespace Selnevio.SystemAuthorization.Client
         /// <summary>
         /// Returns null when no record with this id has been saved.
         /// </summary>
-        private static ClientInfo Get(ClientInofType clientInofType = ClientInofType.Normal)
+        private static ClientInfo Get(ClientInfoType clientInfoType = ClientInfoType.Normal)
         {
             ClientInfo rlt = null;
             // LiteDB maps a captured enum to its name, so the id is compared as a plain int.
-            int id = (int)clientInofType;
+            int id = (int)clientInfoType;
             using (var _db = LiteDb)
             {
                 rlt = _db.GetCollection<ClientInfo>().FindOne(o => o.Id == id);
@@ -78,9 +77,9 @@ namespace Selnevio.SystemAuthorization.Client
         /// Overwrites the record's Id with the type value and stamps UpdateTime. Saving therefore
         /// always replaces the single record of that type instead of adding another.
         /// </summary>
-        private static void UpdateOrAdd(ClientInfo clientInfo, ClientInofType clientInofType = ClientInofType.Normal)
+        private static void UpdateOrAdd(ClientInfo clientInfo, ClientInfoType clientInfoType = ClientInfoType.Normal)
         {
-            int id = (int)clientInofType;
+            int id = (int)clientInfoType;
             clientInfo.Id = id;
             using (var _db = LiteDb)
             {
@@ -106,7 +105,7 @@ namespace Selnevio.SystemAuthorization.Client
         /// </summary>
         /// <param name="rlt"></param>
         /// <returns></returns>
-        private static bool NeetAuthorization(ClientInfo rlt)
+        private static bool NeedAuthorization(ClientInfo rlt)
         {
             if (rlt == null)
                 return true;
@@ -154,7 +153,7 @@ namespace Selnevio.SystemAuthorization.Client
 
             if (rlt == null)
             {
-                rlt = Get(ClientInofType.Normal);
+                rlt = Get(ClientInfoType.Normal);
                 // A local record saved against a different authorization server is dropped, so its
                 // addresses are not reused after the configured server changes.
                 if (rlt == null || rlt.BasicsUriRoot != str)
@@ -169,7 +168,7 @@ namespace Selnevio.SystemAuthorization.Client
             // message and leaves RootUris null.
             if (string.IsNullOrWhiteSpace(rlt?.AuthCode) || (rlt.RootUris?.Count ?? 0) == 0)
             {
-                rlt.AuthCode = ClientInfoMgr.PublicAuthCode;
+                rlt.AuthCode = PublicAuthCode;
                 rlt.RootUris = getAndVerifyAuthCode(rlt.AuthCode);
             }
 
@@ -203,7 +202,7 @@ namespace Selnevio.SystemAuthorization.Client
         private static bool ChangeAuthCode(ClientInfo clientInfo)
         {
             if (clientInfo == null)
-                clientInfo = Get(ClientInofType.Normal);
+                clientInfo = Get(ClientInfoType.Normal);
             if (clientInfo == null)
                 clientInfo = new ClientInfo { BasicsUriRoot = GenerateTool.ConstConfigMgr.GetConst(GenerateTool.ConstName.授权服务器) };
             if (string.IsNullOrWhiteSpace(clientInfo.AuthCode))
@@ -229,7 +228,7 @@ namespace Selnevio.SystemAuthorization.Client
         private static bool setRootUri(ClientInfo rlt = null)
         {
             if (rlt == null)
-                rlt = Get(ClientInofType.Normal);
+                rlt = Get(ClientInfoType.Normal);
             // Set even when the record has no addresses, so AuthCode is null when nothing is
             // stored.
             AuthCode = rlt?.AuthCode;
@@ -331,7 +330,6 @@ namespace Selnevio.SystemAuthorization.Client
         /// null, so callers check only for null. The form uses this as its VerifyAuthCode.
         /// </summary>
         private static Dictionary<int, string> getAndVerifyAuthCode(string authCode)
-
         {
             var _auth = ServiceChannelEx.GetApi<IAuthorization>(ServiceType.授权);
 
@@ -369,7 +367,7 @@ namespace Selnevio.SystemAuthorization.Client
         public static void UpLoadUserInfo(string loginAccount)
         {
             var deviceId = getDeviceId();
-            var rlt = Get(ClientInofType.Normal);
+            var rlt = Get(ClientInfoType.Normal);
             if (string.IsNullOrWhiteSpace(deviceId) || rlt == null || string.IsNullOrWhiteSpace(rlt.AuthCode))
                 return;
 

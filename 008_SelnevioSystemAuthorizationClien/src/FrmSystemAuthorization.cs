@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using Selnevio.Common.Api.Client;
 using Selnevio.SystemAuthorization.Api;
-using Selnevio.SystemAuthorization.Client;
 using System.ServiceModel;
 
 namespace Selnevio.SystemAuthorization.Client
@@ -41,7 +40,7 @@ namespace Selnevio.SystemAuthorization.Client
         /// </summary>
         private System.Drawing.Color EnabledBackColor;
 
-        private void txtCode_EditValueChanged(object sender, EventArgs e)
+        private void txtCode_TextChanged(object sender, EventArgs e)
         {
             clickEnableChange(clickEnable());
         }
@@ -216,7 +215,7 @@ namespace Selnevio.SystemAuthorization.Client
             this.txtCode.Name = "txtCode";
             this.txtCode.Size = new System.Drawing.Size(148, 27);
             this.txtCode.TabIndex = 0;
-            this.txtCode.TextChanged += new System.EventHandler(this.txtCode_EditValueChanged);
+            this.txtCode.TextChanged += new System.EventHandler(this.txtCode_TextChanged);
             // 
             // labelControl3
             // 
