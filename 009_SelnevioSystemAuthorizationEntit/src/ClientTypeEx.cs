@@ -10,20 +10,20 @@ namespace Selnevio.SystemAuthorization.Entities
         /// <summary>
         /// 获取服务的名称
         /// </summary>
-        /// <param name="serviceType"></param>
+        /// <param name="clientType"></param>
         /// <returns></returns>
-        public static string ClientName(this ClientType serviceType)
+        public static string ClientName(this ClientType clientType)
         {
             // Only WinForm and App have fixed names; any other value yields a name built from the
             // enum value's text.
-            switch (serviceType)
+            switch (clientType)
             {
                 case ClientType.WinForm:
                     return "WinForm客户端";
                 case ClientType.App:
                     return "App客户端";
                 default:
-                    return "未知客户端" + serviceType.ToString();
+                    return "未知客户端" + clientType.ToString();
             }
         }
         /// <summary>

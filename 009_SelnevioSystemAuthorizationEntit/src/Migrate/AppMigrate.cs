@@ -18,7 +18,7 @@ namespace Selnevio.SystemAuthorization.Entities.Migrate
         {
             // Clients and services are seeded before their links so the link rows refer to
             // existing types.
-            MigrateCleint(freeSql);
+            MigrateClient(freeSql);
             MigrateService(freeSql);
             MigrateClientService(freeSql);
         }
@@ -26,15 +26,15 @@ namespace Selnevio.SystemAuthorization.Entities.Migrate
         /// 迁移客户端类型
         /// </summary>
         /// <param name="freeSql"></param>
-        static void MigrateCleint(IFreeSql freeSql)
+        static void MigrateClient(IFreeSql freeSql)
         {
-            // Despite the name this list holds the client types already stored.
-            var notExitClients = freeSql.Select<AppClient>().ToList(o => o.ClientType);
+            // The client types already stored.
+            var existClients = freeSql.Select<AppClient>().ToList(o => o.ClientType);
             // Value 0 is skipped, so only enum members with nonzero values become rows.
             var enumClients = Enum.GetValues(typeof(ClientType)).Cast<ClientType>().Where(o => (int)o != 0);
             // Set difference leaves only types not yet stored; with nothing missing no insert is
             // issued.
-            var newClients = enumClients.Except(notExitClients).ToArray();
+            var newClients = enumClients.Except(existClients).ToArray();
             if (newClients.Length > 0)
             {
                 var newClients2 = newClients.Select(o => new AppClient()
@@ -53,13 +53,13 @@ namespace Selnevio.SystemAuthorization.Entities.Migrate
         static void MigrateService(IFreeSql freeSql)
         {
             // Service types already present in the table.
-            var notExitServices = freeSql.Select<AppService>().ToList(o => o.ServiceType);
+            var existServices = freeSql.Select<AppService>().ToList(o => o.ServiceType);
             // As with clients, value 0 is never seeded.
             var enumServices = Enum.GetValues(typeof(ServiceType)).Cast<ServiceType>().Where(o => (int)o != 0);
-            var newService = enumServices.Except(notExitServices).ToArray();
-            if (newService.Length > 0)
+            var newServices = enumServices.Except(existServices).ToArray();
+            if (newServices.Length > 0)
             {
-                var newServices2 = newService.Select(o => new AppService()
+                var newServices2 = newServices.Select(o => new AppService()
                 {
                     ServiceType = o,
                     Name = o.ServiceName()
@@ -88,7 +88,7 @@ namespace Selnevio.SystemAuthorization.Entities.Migrate
             var existClientServices = freeSql.Select<ClientService>().ToList();
             // The comparer matches on the ClientType and ServiceType pair, so stored rows are
             // matched by value rather than by reference and never inserted twice.
-            var newClientServices = allClientServices.Except(existClientServices, new csEq()).ToArray();
+            var newClientServices = allClientServices.Except(existClientServices, new ClientServiceComparer()).ToArray();
             if (newClientServices.Length > 0)
             {
                 var r = freeSql.Insert(newClientServices).ExecuteAffrows();
@@ -98,7 +98,7 @@ namespace Selnevio.SystemAuthorization.Entities.Migrate
         /// <summary>
         /// Value equality on the pair, matching the unique index on ClientService.
         /// </summary>
-        class csEq : IEqualityComparer<ClientService>
+        class ClientServiceComparer : IEqualityComparer<ClientService>
         {
             public bool Equals(ClientService x, ClientService y)
             {
