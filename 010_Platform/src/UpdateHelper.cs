@@ -209,7 +209,7 @@ namespace Platform
             {
                 var version = service.GetVersion();
                 version = version.ToLocalTime();
-                var newVersion = version.ToString("yyyy-MM-dd HH:mm:ss.fff");
+                var newVersion = version.ToString(ComData.DateTimeFormat);
                 var oldVersion = iniHelp.IniReadValue("update", "version");
                 var zipfile = iniHelp.IniReadValue("updating", "zipfile");
                 var zipfilever = iniHelp.IniReadValue("updating", "zipfileVer");
@@ -252,8 +252,8 @@ namespace Platform
             }
             if (need.Count > 0)
             {
-                var page1 = service.GetPackage(need.Keys.ToArray());
-                updating(page1.Key, page1.Value, newVersion);
+                var package = service.GetPackage(need.Keys.ToArray());
+                updating(package.Key, package.Value, newVersion);
             }
         }
 

@@ -73,7 +73,7 @@ namespace Platform.Notify
         /// </summary>
         public static void ShowProcessBar(string msg, int value = -1, int maximum = -1, string closeId = null)
         {
-            var bar = obj;
+            var bar = openBar;
             if (bar == null)
             {
                 // A new bar needs real numbers; an open one keeps whichever of them are left at -1.
@@ -82,11 +82,11 @@ namespace Platform.Notify
                 Form parentForm = null;
                 Func<bool> iniFrmFunc = () =>
                                         {
-                                            lock (objlock)
+                                            lock (openBarLock)
                                             {
-                                                if (obj == null)
+                                                if (openBar == null)
                                                 {
-                                                    obj = new FrmBarMessage
+                                                    openBar = new FrmBarMessage
                                                           {
                                                               CloseId = closeId,
                                                               label1 = { Text = msg },
@@ -105,18 +105,14 @@ namespace Platform.Notify
                                        {
                                            try
                                            {
-                                               using (var frm = obj) frm.ShowDialog(parentForm);
+                                               using (var frm = openBar) frm.ShowDialog(parentForm);
                                            }
                                            catch{}
                                        };
                 if (Application.OpenForms?.Count > 0)
                 {
                     parentForm = Application.OpenForms[0];
-                    var b = parentForm.Invoke(iniFrmFunc);
-                    if (b is bool)
-                    {
-                        if ((bool)b) parentForm.BeginInvoke(showFrmAction);
-                    }
+                    if ((bool)parentForm.Invoke(iniFrmFunc)) parentForm.BeginInvoke(showFrmAction);
                 }
                 else
                 {
@@ -137,29 +133,29 @@ namespace Platform.Notify
             }
         }
 
-        private static readonly object objlock = new object();
+        private static readonly object openBarLock = new object();
 
         /// <summary>
         /// 关闭更新窗口
         /// </summary>
         public static void CloseProcessBar(string closeId = null)
         {
-            lock (objlock)
+            lock (openBarLock)
             {
-                if (obj != null && obj.CloseId == closeId)
+                if (openBar != null && openBar.CloseId == closeId)
                 {
                     try
                     {
-                        if (obj.InvokeRequired) obj.Invoke(new Action(obj.Close));
-                        else obj?.Close();
+                        if (openBar.InvokeRequired) openBar.Invoke(new Action(openBar.Close));
+                        else openBar.Close();
                     }
                     catch { }
-                    obj = null;
+                    openBar = null;
                 }
             }
         }
 
-        static FrmBarMessage obj;
+        static FrmBarMessage openBar;
 
         private IContainer components = null;
         private ProgressBar progressBar1;
