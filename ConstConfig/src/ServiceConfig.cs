@@ -1,5 +1,4 @@
 namespace ConstConfig
-
 {
     public class ServiceConfig
     {

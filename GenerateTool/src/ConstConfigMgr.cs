@@ -10,7 +10,7 @@ namespace GenerateTool
     /// Reads public literal string fields of the settings library's ServiceConfig type once and
     /// caches them until ClearCache is called.
     /// </summary>
-    public static class  ConstConfigMgr
+    public static class ConstConfigMgr
     {
         private readonly static object lockObj = new Object();
 

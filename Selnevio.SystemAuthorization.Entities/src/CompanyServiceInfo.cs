@@ -58,7 +58,6 @@ namespace Selnevio.SystemAuthorization.Entities
         /// 备注
         /// </summary>
         [Column(StringLength = 400)]
-
         public string Remark { get; set; }
     }
 }
