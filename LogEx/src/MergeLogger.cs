@@ -143,7 +143,7 @@ namespace LogEx
                         if (list.Count > 0)
                         {//进来
                             haveLog = true;
-                            List<LogInfo> list2 = new List<LogInfo>();
+                            List<LogInfo> merged = new List<LogInfo>();
                             lock (list)
                             {
                                 // Keeps the first entry of each group of equal entries and appends
@@ -153,14 +153,14 @@ namespace LogEx
                                 {
                                     var item = g.First();
                                     item.Message = item.Message + "  [" + g.Count() + "]";
-                                    list2.Add(item);
+                                    merged.Add(item);
                                 }
                                 // Clears inside the lock, so entries added after grouping wait and
                                 // are not dropped.
                                 list.Clear(); //gc
                             }
-                            if (list2?.Count > 0)
-                                foreach (LogInfo info in list2)
+                            if (merged?.Count > 0)
+                                foreach (LogInfo info in merged)
                                 {
                                     // Writing happens outside the list lock, so callers of Log are
                                     // not held while output runs.

@@ -37,12 +37,12 @@ namespace Selnevio.SystemAuthorization.Entities.Migrate
             var newClients = enumClients.Except(existClients).ToArray();
             if (newClients.Length > 0)
             {
-                var newClients2 = newClients.Select(o => new AppClient()
+                var newClientRows = newClients.Select(o => new AppClient()
                 {
                     ClientType = o,
                     Name = o.ClientName()
                 }).ToArray();
-                var r = freeSql.Insert(newClients2).ExecuteAffrows();
+                var r = freeSql.Insert(newClientRows).ExecuteAffrows();
                 Console.WriteLine($"MigrateCleint : {r}");
             }
         }
@@ -59,12 +59,12 @@ namespace Selnevio.SystemAuthorization.Entities.Migrate
             var newServices = enumServices.Except(existServices).ToArray();
             if (newServices.Length > 0)
             {
-                var newServices2 = newServices.Select(o => new AppService()
+                var newServiceRows = newServices.Select(o => new AppService()
                 {
                     ServiceType = o,
                     Name = o.ServiceName()
                 }).ToArray();
-                var r = freeSql.Insert(newServices2).ExecuteAffrows();
+                var r = freeSql.Insert(newServiceRows).ExecuteAffrows();
                 Console.WriteLine($"MigrateService : {r}");
             }
         }
