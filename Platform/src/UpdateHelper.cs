@@ -278,12 +278,12 @@ namespace Platform
                 {
                     url = Path.Combine(updateRootUri, url);
                 }
-                if (!UpdateEx.DownloadFile(url, zipfile, (recieved, total, per) =>
+                if (!UpdateEx.DownloadFile(url, zipfile, (received, total, per) =>
                                                          {
                                                              var size = "";
-                                                             if (recieved < 2000) size = recieved + "B";
-                                                             else if (recieved < 1048576) size = (recieved / 1024.0).ToString("n2") + "KB";
-                                                             else size = (recieved / 1048576.0).ToString("n2") + "MB";
+                                                             if (received < 2000) size = received + "B";
+                                                             else if (received < 1048576) size = (received / 1024.0).ToString("n2") + "KB";
+                                                             else size = (received / 1048576.0).ToString("n2") + "MB";
 
                                                              var sizeTotal = "";
                                                              if (total < 2000) sizeTotal = total + "B";
@@ -393,7 +393,7 @@ namespace Platform
             if (needAdmin || failMove?.Count > 0 || (Directory.Exists(updateingTmpDir) && Directory.GetFiles(updateingTmpDir).Length!=0))
             {
                 var dir = Path.GetFullPath("./");
-                var assm = new Process
+                var updater = new Process
                            {
                                StartInfo =
                                {
@@ -406,12 +406,12 @@ namespace Platform
                                }
                            };
                 showProcessBar("更新完成！重启程序...");
-                for (var sucess = false; !sucess;)
+                for (var success = false; !success;)
                 {
                     try
                     {
-                        if (assm.Start()) assm.WaitForExit();
-                        sucess = true;
+                        if (updater.Start()) updater.WaitForExit();
+                        success = true;
                     }
                     catch (Win32Exception ex)
                     {
@@ -419,7 +419,7 @@ namespace Platform
                             MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1))
                         {
                         }
-                        else sucess = true;
+                        else success = true;
                     }
                 }
             }
