@@ -63,7 +63,7 @@ namespace FreeSql
                 return tables.TryGetValue(typeof(T), out var rows) ? rows.Cast<T>().Select(Clone).ToList() : new List<T>();
         }
 
-        public ISelect<T1> Select<T1>() where T1 : class => new Selecter<T1>(this);
+        public ISelect<T1> Select<T1>() where T1 : class => new Selector<T1>(this);
         public IInsert<T1> Insert<T1>(T1 source) where T1 : class => new Inserter<T1>(this, new[] { source }, false);
         public IInsert<T1> Insert<T1>(T1[] source) where T1 : class => new Inserter<T1>(this, source, false);
         public IInsert<T1> Insert<T1>(List<T1> source) where T1 : class => new Inserter<T1>(this, source.ToArray(), false);
@@ -146,11 +146,11 @@ namespace FreeSql
         }
     }
 
-    internal class Selecter<T1> : ISelect<T1> where T1 : class
+    internal class Selector<T1> : ISelect<T1> where T1 : class
     {
         private readonly InMemoryFreeSql db;
         private readonly List<Func<T1, bool>> wheres = new List<Func<T1, bool>>();
-        internal Selecter(InMemoryFreeSql db) { this.db = db; }
+        internal Selector(InMemoryFreeSql db) { this.db = db; }
 
         public ISelect<T1> Where(Expression<Func<T1, bool>> exp)
         {
